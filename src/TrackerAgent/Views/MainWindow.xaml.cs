@@ -19,7 +19,6 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         _timer.Tick += (_, _) =>
         {
             if (IsVisible && Tabs.SelectedItem is TabItem { Content: DashboardPage }) DashboardView.Refresh();
-            UpdateButtons();
         };
         _timer.Start();
         CloudSession.Expired += OnExpired;
@@ -65,7 +64,6 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
         }
         App.Tracking.Start();
         UpdateButtons();
-        DashboardView.Refresh();
     }
 
     private void Break_Click(object sender, RoutedEventArgs e)
