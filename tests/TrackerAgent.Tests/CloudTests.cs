@@ -178,10 +178,13 @@ public class CloudTests(CloudServerFixture server) : IClassFixture<CloudServerFi
         CloudSession.Expired += onExpired;
         try
         {
-            CloudSession.Api.Token = "stale";
-            var ex = await Assert.ThrowsAsync<HttpRequestException>(() => CloudSession.Api.GetStatsAsync());
-            CloudSession.NotifyIfExpired(ex);
+            CloudSession.Api.CompanyId = 11; // not one of hers: 403
+            CloudSession.NotifyIfExpired(await Assert.ThrowsAsync<HttpRequestException>(() => CloudSession.Api.GetStatsAsync()));
             CloudSession.NotifyIfExpired(new HttpRequestException("unreachable"));
+            Assert.Equal(0, expired);
+
+            CloudSession.Api.Token = "stale";
+            CloudSession.NotifyIfExpired(await Assert.ThrowsAsync<HttpRequestException>(() => CloudSession.Api.GetStatsAsync()));
             Assert.Equal(1, expired);
         }
         finally

@@ -16,10 +16,7 @@ public partial class MainWindow : Wpf.Ui.Controls.FluentWindow
     public MainWindow()
     {
         InitializeComponent();
-        _timer.Tick += (_, _) =>
-        {
-            if (IsVisible && Tabs.SelectedItem is TabItem { Content: DashboardPage }) DashboardView.Refresh();
-        };
+        _timer.Tick += (_, _) => { if (IsVisible && Tabs.SelectedItem is TabItem { Content: DashboardPage }) DashboardView.Refresh(); };
         _timer.Start();
         CloudSession.Expired += OnExpired;
         ContentRendered += async (_, _) => { if (App.Settings.AutoStartTracking) await StartTrackingAsync(); };
