@@ -127,10 +127,10 @@ namespace TrackerAgent.Views.Pages
             var s = App.Settings;
 
             SelectByTag(ThemeCombo, s.Theme);
-            SelectByTag(IntervalCombo, s.ScreenshotIntervalMinutes);
+            SelectByTag(IntervalCombo, NearestInterval(s.ScreenshotIntervalMinutes));
             SelectByTag(QualityCombo, NearestQuality(s.ScreenshotQuality));
             SelectByTag(IdleCombo, NearestIdle(s.IdleThresholdSeconds));
-            SelectByTag(SampleCombo, s.ActivitySampleSeconds);
+            SelectByTag(SampleCombo, NearestSample(s.ActivitySampleSeconds));
 
             AutoStart.IsChecked = s.AutoStartTracking;
             WorkHoursToggle.IsChecked = s.WorkingHoursEnabled;
@@ -145,6 +145,10 @@ namespace TrackerAgent.Views.Pages
         /// valid, savable selection.
         /// </summary>
         private static int NearestQuality(int q) => q switch { <= 60 => 50, <= 80 => 70, _ => 90 };
+
+        private static int NearestInterval(int m) => m switch { <= 0 => 0, <= 7 => 5, <= 12 => 10, <= 17 => 15, <= 25 => 20, <= 45 => 30, _ => 60 };
+
+        private static int NearestSample(int sec) => sec switch { <= 45 => 30, <= 90 => 60, _ => 120 };
 
         private static int NearestIdle(int sec)
         {
