@@ -44,7 +44,7 @@ namespace TrackerAgent.Views.Pages
             if (me?.Roles is { Count: > 0 })
             {
                 // Show the whole list of roles.
-                role = string.Join(", ", System.Linq.Enumerable.Select(me.Roles, Capitalize));
+                role = string.Join(", ", me.Roles.Select(Capitalize));
             }
             else
             {
