@@ -34,9 +34,9 @@ public partial class ActivityPage : UserControl, IRefreshable, IServerPage
 
     private string Search => SearchBox?.Text ?? "";
     private bool BrowsersOnlyChecked => BrowsersOnly?.IsChecked == true;
-    private System.DateTime? Day => DayPicker?.SelectedDate;
+    private DateTime? Day => DayPicker?.SelectedDate;
 
-    private void Filter_Changed(object sender, System.EventArgs e)
+    private void Filter_Changed(object sender, EventArgs e)
     {
         if (!_ready) return;
         _page = 0;
@@ -115,7 +115,7 @@ public partial class ActivityPage : UserControl, IRefreshable, IServerPage
         _total = total;
         if (_page > PageCount - 1) _page = PageCount - 1;
 
-        var rows = new System.Collections.Generic.List<Row>(items.Count);
+        var rows = new List<Row>(items.Count);
         foreach (var ev in items)
             rows.Add(new Row
             {
@@ -129,7 +129,7 @@ public partial class ActivityPage : UserControl, IRefreshable, IServerPage
         UpdateFooter();
     }
 
-    private async System.Threading.Tasks.Task LoadCloudAsync()
+    private async Task LoadCloudAsync()
     {
         RangeLabel.Text = "Loading from cloud…";
         try
@@ -147,16 +147,16 @@ public partial class ActivityPage : UserControl, IRefreshable, IServerPage
             Grid.ItemsSource = rows;
             UpdateFooter();
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
-            Grid.ItemsSource = new System.Collections.Generic.List<Row> { new Row { App = "Could not load cloud history", Title = ex.Message } };
+            Grid.ItemsSource = new List<Row> { new Row { App = "Could not load cloud history", Title = ex.Message } };
             RangeLabel.Text = "Cloud unavailable";
             CloudSession.NotifyIfExpired(ex);
         }
     }
 
     private static string FormatCloudTime(string? iso) =>
-        System.DateTime.TryParse(iso, out var dt) ? dt.ToString("MMM d  HH:mm:ss") : iso ?? "";
+        DateTime.TryParse(iso, out var dt) ? dt.ToString("MMM d  HH:mm:ss") : iso ?? "";
 
     private void UpdateFooter()
     {
