@@ -164,7 +164,7 @@ public class TrackingService(Database db, AppSettings settings)
 
         var jpeg = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
         using var parameters = new EncoderParameters(1);
-        parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)settings.ScreenshotQuality);
+        parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, settings.ScreenshotQuality);
         Directory.CreateDirectory(db.ScreenshotDir);
         bitmap.Save(Path.Combine(db.ScreenshotDir, $"{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.jpg"), jpeg, parameters);
     }
